@@ -75,5 +75,66 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
             Assert.Equal(new Uri("http://t/a.dtd"), lCatalog.MapUri("-//T//A"));
             Assert.Equal(new[] { new Uri("http://t/a.dtd") }, lCatalog.PossibleMappedUris("-//T//A"));
         }
+
+        [Fact]
+        public void FirstHelperKeepsAnExtensionWhateverItsCase()
+        {
+            WriteHelper("a", ".TXT", "run.sh", "echo '{\"by\": \"a\"}'");
+            WriteHelper("b", ".txt", "run.sh", "echo '{\"by\": \"b\"}'");
+            Write("c", "map.json", "{ \"extension\": \".md\" }");
+            Write("d", "map.json", "{ \"cmd\": \"run.sh\" }");
+            HelperAdapter lAdapter = NewAdapter();
+            Assert.Equal("a", (string)lAdapter.ExecuteHelper(".txt", "")["by"]);
+            Assert.Equal("Two or more helpers have tried to register this extension: .txt\n", mWarnings.ToString());
+            Assert.Null(lAdapter.ExecuteHelper(".md", ""));
+        }
+
+        [Fact]
+        public void MalformedMapOrRepeatedPublicIdStopsConstruction()
+        {
+            Write("a", "map.json", "{ \"extension\": ");
+            Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => NewAdapter());
+            Write("a", "map.json", "{}");
+            WriteCatalog("a", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/a.dtd\"/>");
+            WriteCatalog("b", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/b.dtd\"/>");
+            Assert.Throws<ArgumentException>(() => NewAdapter());
+        }
+
+        [Fact]
+        public void ScriptGetsItsArgumentsAndOnlyTheRuntimesOnItsPath()
+        {
+            WriteHelper("a", ".txt", "run.sh one two", "printf '{\"args\": \"%s\", \"path\": \"%s\"}' \"$*\" \"$PATH\"");
+            JObject lReply = NewAdapter().ExecuteHelper(".txt", "");
+            Assert.Equal("one two", (string)lReply["args"]);
+            Assert.Equal(Path.Combine(mRoot, "runtimes", "python") + ":" + Path.Combine(mRoot, "runtimes", "nodejs"), (string)lReply["path"]);
+        }
+
+        [Fact]
+        public void NoOutputOrOutputThatIsNoJsonGivesAnEmptyReply()
+        {
+            WriteHelper("a", ".txt", "run.sh", "echo not json");
+            WriteHelper("b", ".md", "run.sh", "exit 0");
+            HelperAdapter lAdapter = NewAdapter();
+            Assert.Empty(lAdapter.ExecuteHelper(".md", ""));
+            Assert.Equal("", mWarnings.ToString());
+            Assert.Empty(lAdapter.ExecuteHelper(".txt", ""));
+            Assert.NotEqual("", mWarnings.ToString());
+        }
+
+        [Fact]
+        public void CatalogMapsFurtherThroughTheHostAndLeavesBadEntriesOut()
+        {
+            WriteCatalog("a", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/a.dtd\"/><DTD public-id=\"-//T//B\"/>"
+                + "<DTD system-uri=\"http://t/c.dtd\"/><DTD public-id=\"-//T//D\" system-uri=\"d.dtd\"/>");
+            mHostMapper.Add("http://t/a.dtd", new Uri("file:///dtds/a.dtd"));
+            mHostMapper.Add("-//T//E", new Uri("file:///dtds/e.dtd"));
+            IUriMapper lCatalog = NewAdapter().UriMapper;
+            Assert.Equal(new Uri("file:///dtds/a.dtd"), lCatalog.MapUri("-//T//A"));
+            Assert.Equal(new[] { new Uri("file:///dtds/a.dtd") }, lCatalog.PossibleMappedUris("-//T//A"));
+            Assert.Equal(new Uri("file:///dtds/e.dtd"), lCatalog.MapUri("-//T//E"));
+            Assert.Equal(new[] { new Uri("file:///dtds/e.dtd") }, lCatalog.PossibleMappedUris("-//T//E"));
+            Assert.Null(lCatalog.MapUri("-//T//B"));
+            Assert.Null(lCatalog.MapUri("-//T//D"));
+        }
     }
 }
