@@ -30,11 +30,12 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
             Directory.Delete(mRoot, true);
         }
 
-        private void Write(string pHelper, string pName, string pText)
+        private string Write(string pHelper, string pName, string pText)
         {
             string lPath = Path.Combine(mRoot, "helpers", pHelper, pName);
             Directory.CreateDirectory(Path.GetDirectoryName(lPath));
             File.WriteAllText(lPath, pText);
+            return lPath;
         }
 
         /// <summary>
@@ -43,8 +44,8 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
         private void WriteHelper(string pHelper, string pExtension, string pCmd, string pScript)
         {
             Write(pHelper, "map.json", "{ \"extension\": \"" + pExtension + "\", \"cmd\": \"" + pCmd + "\" }");
-            Write(pHelper, "run.sh", "#!/bin/sh\n" + pScript + "\n");
-            File.SetUnixFileMode(Path.Combine(mRoot, "helpers", pHelper, "run.sh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            string lScript = Write(pHelper, "run.sh", "#!/bin/sh\n" + pScript + "\n");
+            File.SetUnixFileMode(lScript, UnixFileMode.UserRead | UnixFileMode.UserExecute);
         }
 
         private void WriteCatalog(string pHelper, string pDtds)
