@@ -72,10 +72,9 @@ namespace SyveTia.Publish.Adapters.Helper
                         {
                             try
                             {
-                                // Dictionary.Add throws ArgumentException on a repeated public id,
-                                // and only UriFormatException is caught, so a duplicate across or
-                                // within catalogs stops construction.
-                                _PublicToSystem.Add(lPublicId, new Uri(lSystemUri));
+                                // The first entry for a public id keeps it; a repeat across or
+                                // within catalogs is ignored.
+                                _PublicToSystem.TryAdd(lPublicId, new Uri(lSystemUri));
                             }
                             catch (UriFormatException)
                             {

@@ -72,6 +72,7 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
         public void MapsAPublicIdThroughTheCatalogs()
         {
             WriteCatalog("dtds", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/a.dtd\"/>");
+            WriteCatalog("more", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/b.dtd\"/>");
             IUriMapper lCatalog = NewAdapter().UriMapper;
             Assert.Equal(new Uri("http://t/a.dtd"), lCatalog.MapUri("-//T//A"));
             Assert.Equal(new[] { new Uri("http://t/a.dtd") }, lCatalog.PossibleMappedUris("-//T//A"));
@@ -91,14 +92,10 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
         }
 
         [Fact]
-        public void MalformedMapOrRepeatedPublicIdStopsConstruction()
+        public void MalformedMapStopsConstruction()
         {
             Write("a", "map.json", "{ \"extension\": ");
             Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => NewAdapter());
-            Write("a", "map.json", "{}");
-            WriteCatalog("a", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/a.dtd\"/>");
-            WriteCatalog("b", "<DTD public-id=\"-//T//A\" system-uri=\"http://t/b.dtd\"/>");
-            Assert.Throws<ArgumentException>(() => NewAdapter());
         }
 
         [Fact]
