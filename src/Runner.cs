@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SyveTia.Common;
 using SyveTia.Common.Logging;
@@ -58,6 +59,9 @@ namespace SyveTia.Publish.Adapters.Helper
             Process lProcess = new Process();
             lProcess.StartInfo = lStartInfo;
             lProcess.Start();
+            // stderr is read alongside stdin and stdout, so a script that fills the stderr pipe
+            // can't block them.
+            Task<string> lErrorResult = lProcess.StandardError.ReadToEndAsync();
             lProcess.StandardInput.Write(message);
             // Closing stdin signals end of message; a script reading until end of input would
             // otherwise wait forever.
@@ -66,16 +70,17 @@ namespace SyveTia.Publish.Adapters.Helper
             // Read Process Standard Out
             List<string> lOutResult = new List<string>();
             // Peek returns -1 only at end of stream, so this reads stdout until the script closes
-            // it; all of stdout is read before stderr is touched.
+            // it.
             while (lProcess.StandardOutput.Peek() > -1)
             {
                 lOutResult.Add(lProcess.StandardOutput.ReadLine());
             }
 
             // pump the error stream
-            while (lProcess.StandardError.Peek() > -1)
+            StringReader lErrorReader = new StringReader(lErrorResult.Result);
+            while (lErrorReader.Peek() > -1)
             {
-                Log.User.Warn(lProcess.StandardError.ReadLine());
+                Log.User.Warn(lErrorReader.ReadLine());
             }
             lProcess.WaitForExit();
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SyveTia.Common;
 using SyveTia.Common.Xml.Resolver;
@@ -66,6 +67,9 @@ namespace SyveTia.Publish.Adapters.Helper.Tests
             Assert.Equal("hello", (string)lAdapter.ExecuteHelper(".txt", "hello")["got"]);
             Assert.Equal("complained\nlogged\n", mWarnings.ToString());
             Assert.Null(lAdapter.ExecuteHelper(".doc", "hello"));
+            WriteHelper("loud", ".log", "run.sh", "i=0; while [ $i -lt 3000 ]; do echo a line to fill the error pipe >&2; i=$((i+1)); done; echo '{}'");
+            Task<JObject> lLoud = Task.Run(() => NewAdapter().ExecuteHelper(".log", ""));
+            Assert.True(lLoud.Wait(20000));
         }
 
         [Fact]
