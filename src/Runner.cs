@@ -56,7 +56,7 @@ namespace SyveTia.Publish.Adapters.Helper
             }
 
             // Start process and pass message to standardin
-            Process lProcess = new Process();
+            using Process lProcess = new Process();
             lProcess.StartInfo = lStartInfo;
             lProcess.Start();
             // stderr is read alongside stdin and stdout, so a script that fills the stderr pipe
