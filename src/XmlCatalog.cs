@@ -95,15 +95,15 @@ namespace SyveTia.Publish.Adapters.Helper
             List<Uri> lMapped = new List<Uri>();
             if (_PublicToSystem.ContainsKey(uriToMapAsString))
             {
-                Uri lPublicId = _PublicToSystem[uriToMapAsString];
-                List<Uri> lBaseMapper = _BaseUriMapper.PossibleMappedUris(lPublicId.OriginalString);
-                if (lBaseMapper.Count > 0)
+                Uri lSystemUri = _PublicToSystem[uriToMapAsString];
+                List<Uri> lBaseMapped = _BaseUriMapper.PossibleMappedUris(lSystemUri.OriginalString);
+                if (lBaseMapped.Count > 0)
                 {
-                    lMapped.AddRange(lBaseMapper);
+                    lMapped.AddRange(lBaseMapped);
                 }
                 else
                 {
-                    lMapped.Add(lPublicId);
+                    lMapped.Add(lSystemUri);
                 }
             }
             else
