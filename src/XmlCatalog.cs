@@ -39,14 +39,14 @@ namespace SyveTia.Publish.Adapters.Helper
             {
                 XPathDocument lDocument = new XPathDocument(lReader, XmlSpace.Default);
                 lReader.Close();
-                XPathNavigator xt = lDocument.CreateNavigator();
-                XmlNamespaceManager xn = new XmlNamespaceManager(new NameTable());
-                xn.AddNamespace("wwxmlcatalog", XmlCatalog.NamespaceUri);
+                XPathNavigator lNavigator = lDocument.CreateNavigator();
+                XmlNamespaceManager lNamespaces = new XmlNamespaceManager(new NameTable());
+                lNamespaces.AddNamespace("wwxmlcatalog", XmlCatalog.NamespaceUri);
 
                 // Only DTD elements directly under an XmlCatalog root in the NamespaceUri
                 // namespace are read; the prefix here is local and need not match the file's own
                 // prefix.
-                XPathNodeIterator iterator = xt.Select("/wwxmlcatalog:XmlCatalog/wwxmlcatalog:DTD", xn);
+                XPathNodeIterator iterator = lNavigator.Select("/wwxmlcatalog:XmlCatalog/wwxmlcatalog:DTD", lNamespaces);
                 while (iterator.MoveNext())
                 {
                     XPathNavigator attributes = iterator.Current.Clone();
