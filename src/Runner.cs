@@ -86,7 +86,7 @@ namespace SyveTia.Publish.Adapters.Helper
 
             // Lines are joined with no separator, so the reply must be JSON that stays valid with
             // line breaks removed.
-            string lOutJson = string.Join(string.Empty, lOutResult.ToArray());
+            string lOutJson = string.Join(string.Empty, lOutResult);
             JObject lOut = new JObject();
             // Empty output yields an empty JObject rather than null, so callers can index it
             // without a null check.
